@@ -29,7 +29,7 @@ namespace EOBro
         public static string DISTRIB = ""; // AH, JLB, IL
         public static string APP_DATA = "";
         public static string HTDOCS = "";
-        public static string ERROR_LOG = "";
+        public static string ERROR_LOG = Path.GetTempPath() + "EOBro.log";
 
         /// <summary>
         /// Point d'entrée principal de l'application.

@@ -1,0 +1,2 @@
+<?php
+// Sample data folder: only the presence of this file counts.

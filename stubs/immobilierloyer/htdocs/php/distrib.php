@@ -1,0 +1,3 @@
+<?php
+// Sample distributor of the data folder.
+$distrib = "JLB";
