@@ -174,6 +174,9 @@ namespace EOBro
                     try
                     {
                         myprocess.Start();
+                        // The redirected output is read and dropped, so a full pipe cannot block the server.
+                        myprocess.BeginOutputReadLine();
+                        myprocess.BeginErrorReadLine();
                     }
                     catch (Exception)
                     {
@@ -197,6 +200,8 @@ namespace EOBro
             try
             {
                 myprocess2.Start();
+                myprocess2.BeginOutputReadLine();
+                myprocess2.BeginErrorReadLine();
             }
             catch (Exception)
             {
@@ -313,10 +318,10 @@ namespace EOBro
                     restarting = true;
 
                     // Wait for filesystem to delete/recreate the config..
-                    if (System.IO.File.Exists(filenameInError))
+                    while (System.IO.File.Exists(filenameInError))
                     {
-                        // Blocks until the Deleted event arrives, with no timeout.
-                        settingsFileWatcher.WaitForChanged(System.IO.WatcherChangeTypes.Deleted);
+                        // Waits for the Deleted event, checking again each second in case it came before the wait.
+                        settingsFileWatcher.WaitForChanged(System.IO.WatcherChangeTypes.Deleted, 1000);
                     }
 
                 }
