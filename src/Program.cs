@@ -143,22 +143,22 @@ namespace EOBro
             // Démarrage MySQL
             // ***********************************
 
-            System.Diagnostics.ProcessStartInfo MyStasrt = new System.Diagnostics.ProcessStartInfo();
+            System.Diagnostics.ProcessStartInfo MyStart = new System.Diagnostics.ProcessStartInfo();
             // Short 8.3 paths avoid spaces in the install folder, which would otherwise split the
             // command line; if GetShortPathName fails the buffer stays empty and Start then
             // throws, giving error 3 or 4.
-            MyStasrt.FileName = GetShortPath(APP_DIR + @"\mysql\bin\mysqld.exe");
-            MyStasrt.Arguments = " --defaults-file=" + GetShortPath(APP_DIR + "\\mysql\\bin\\" + start_my1_ini);
-            MyStasrt.RedirectStandardOutput = true;
-            MyStasrt.RedirectStandardError = true;
-            MyStasrt.UseShellExecute = false;
-            MyStasrt.CreateNoWindow = true;
-            MyStasrt.WindowStyle = ProcessWindowStyle.Hidden;
+            MyStart.FileName = GetShortPath(APP_DIR + @"\mysql\bin\mysqld.exe");
+            MyStart.Arguments = " --defaults-file=" + GetShortPath(APP_DIR + "\\mysql\\bin\\" + start_my1_ini);
+            MyStart.RedirectStandardOutput = true;
+            MyStart.RedirectStandardError = true;
+            MyStart.UseShellExecute = false;
+            MyStart.CreateNoWindow = true;
+            MyStart.WindowStyle = ProcessWindowStyle.Hidden;
 
-            MyStasrt.EnvironmentVariables.Add("TempPath", APP_DIR + @"\mysql\bin");
+            MyStart.EnvironmentVariables.Add("TempPath", APP_DIR + @"\mysql\bin");
 
             System.Diagnostics.Process myprocess = new System.Diagnostics.Process();
-            myprocess.StartInfo = MyStasrt;
+            myprocess.StartInfo = MyStart;
             myprocess.EnableRaisingEvents = true;
 
             using (System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient())
@@ -189,12 +189,12 @@ namespace EOBro
             // Démarrage Apache
             // ***********************************
 
-            MyStasrt.FileName = GetShortPath(APP_DIR + "\\apache\\bin\\httpd.exe");
+            MyStart.FileName = GetShortPath(APP_DIR + "\\apache\\bin\\httpd.exe");
             // With the per-user httpd.conf no argument is passed, and httpd falls back to its
             // default configuration file.
-            MyStasrt.Arguments = start_httpd_conf == "httpd2.conf" ? " -f conf/httpd2.conf" : "";
+            MyStart.Arguments = start_httpd_conf == "httpd2.conf" ? " -f conf/httpd2.conf" : "";
             System.Diagnostics.Process myprocess2 = new System.Diagnostics.Process();
-            myprocess2.StartInfo = MyStasrt;
+            myprocess2.StartInfo = MyStart;
             myprocess2.EnableRaisingEvents = true;
 
             try
