@@ -57,7 +57,7 @@ namespace EOBro
                 Fatal_erreur("Erreur 1 (répertoire d'intallation introuvable)");
             }
 
-            string start_my1_ini = "my.ini";
+            string start_my_ini = "my.ini";
             string start_httpd_conf = "httpd.conf";
             
             // This one install folder takes its data and htdocs from fixed paths and skips the
@@ -78,7 +78,7 @@ namespace EOBro
                 if (!File.Exists(APP_DATA + @"\htdocs\Common.php"))
                 { // La configuration apache n'est pas dans "Documents and Settings" : Pour les autres utilisateurs
                     APP_DATA = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\immobilierloyer";
-                    start_my1_ini = "my2.ini";
+                    start_my_ini = "my2.ini";
                     start_httpd_conf = "httpd2.conf";
                     if (!File.Exists(APP_DATA + @"\htdocs\Common.php"))
                     {
@@ -87,30 +87,30 @@ namespace EOBro
                         // The Wow6432Node key is read first and the plain key only for values
                         // still null or empty; these values serve only to build the error text,
                         // since this branch always ends in Fatal_erreur.
-                        string iluser1 = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ImmobilierLoyer", "UserName", null);
-                        string iltype1 = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ImmobilierLoyer", "AccountType", null);
+                        string iluser = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ImmobilierLoyer", "UserName", null);
+                        string iltype = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ImmobilierLoyer", "AccountType", null);
                         string ildir = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\ImmobilierLoyer", "DataDir", null);
 
-                        if (string.IsNullOrEmpty(iluser1))
+                        if (string.IsNullOrEmpty(iluser))
                         {
-                            iluser1 = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ImmobilierLoyer", "UserName", null);
+                            iluser = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ImmobilierLoyer", "UserName", null);
                         }
-                        if (string.IsNullOrEmpty(iltype1))
+                        if (string.IsNullOrEmpty(iltype))
                         {
-                            iltype1 = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ImmobilierLoyer", "AccountType", null);
+                            iltype = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ImmobilierLoyer", "AccountType", null);
                         }
                         if (string.IsNullOrEmpty(ildir))
                         {
                             ildir = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ImmobilierLoyer", "DataDir", null);
                         }
 
-                        string lib2 = "";
-                        lib2 += "Logiciel installé pour l'utilisateur : " + iluser1 + " (" + iltype1 + ")\r\n";
-                        lib2 += "Utilisateur actuel : " + username + "\r\n";
-                        lib2 += "Répertoire des données : " + ildir + "\r\n";
-                        lib2 += "Répertoire de l'utilisateur actuel : " + APP_DATA + "\r\n";
+                        string details = "";
+                        details += "Logiciel installé pour l'utilisateur : " + iluser + " (" + iltype + ")\r\n";
+                        details += "Utilisateur actuel : " + username + "\r\n";
+                        details += "Répertoire des données : " + ildir + "\r\n";
+                        details += "Répertoire de l'utilisateur actuel : " + APP_DATA + "\r\n";
 
-                        Fatal_erreur("Erreur 2 (répertoire des données inaccessible).\r\n" + lib2);
+                        Fatal_erreur("Erreur 2 (répertoire des données inaccessible).\r\n" + details);
                     }
                 }
                 HTDOCS = APP_DATA + @"\htdocs";
@@ -119,13 +119,13 @@ namespace EOBro
                 // Si l'utilisateur est un admin, les modifications sont permanentes et iront dans les variables d'environnement utilisateurs
                 // Sinon les modifications dans les variables utilisateurs n'auront pas d'effet et les changements se feront à la main dans les variables du process (ce qui ne changera pas la PATH de l'utilisateur mais nous suffit pour lancer la suite)
                 EnvironmentVariableTarget target = EnvironmentVariableTarget.User;
-                string mysql_path1 = Environment.GetEnvironmentVariable("PATH", target) ?? "";
-                string APP_DIR2 = APP_DIR + "\\mysql\\bin";
+                string user_path = Environment.GetEnvironmentVariable("PATH", target) ?? "";
+                string MYSQL_BIN = APP_DIR + "\\mysql\\bin";
                 // The check is a plain substring test, so a PATH already holding a longer path
                 // that starts with this one counts as present and nothing is appended.
-                if (!mysql_path1.Contains(APP_DIR2))
+                if (!user_path.Contains(MYSQL_BIN))
                 {
-                    string mysql_path2 = mysql_path1 + ";" + APP_DIR2;
+                    string mysql_path2 = user_path + ";" + MYSQL_BIN;
                     Environment.SetEnvironmentVariable("PATH", mysql_path2, target);
                 }
                 /*Il faut faire deux fois une variable d'environnement parce qu'apparement
@@ -135,7 +135,7 @@ namespace EOBro
                 // The process copy of PATH must also get the bin folder, because a User-level
                 // change does not reach the already-running process, and the child processes
                 // inherit the process PATH.
-                Environment.SetEnvironmentVariable("PATH", result + ";" + APP_DIR2, EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable("PATH", result + ";" + MYSQL_BIN, EnvironmentVariableTarget.Process);
 
             }
 
@@ -148,7 +148,7 @@ namespace EOBro
             // command line; if GetShortPathName fails the buffer stays empty and Start then
             // throws, giving error 3 or 4.
             MyStart.FileName = GetShortPath(APP_DIR + @"\mysql\bin\mysqld.exe");
-            MyStart.Arguments = " --defaults-file=" + GetShortPath(APP_DIR + "\\mysql\\bin\\" + start_my1_ini);
+            MyStart.Arguments = " --defaults-file=" + GetShortPath(APP_DIR + "\\mysql\\bin\\" + start_my_ini);
             MyStart.RedirectStandardOutput = true;
             MyStart.RedirectStandardError = true;
             MyStart.UseShellExecute = false;
@@ -157,9 +157,9 @@ namespace EOBro
 
             MyStart.EnvironmentVariables.Add("TempPath", APP_DIR + @"\mysql\bin");
 
-            System.Diagnostics.Process myprocess = new System.Diagnostics.Process();
-            myprocess.StartInfo = MyStart;
-            myprocess.EnableRaisingEvents = true;
+            System.Diagnostics.Process mysql_process = new System.Diagnostics.Process();
+            mysql_process.StartInfo = MyStart;
+            mysql_process.EnableRaisingEvents = true;
 
             using (System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient())
             {
@@ -173,10 +173,10 @@ namespace EOBro
                 } catch (Exception) {
                     try
                     {
-                        myprocess.Start();
+                        mysql_process.Start();
                         // The redirected output is read and dropped, so a full pipe cannot block the server.
-                        myprocess.BeginOutputReadLine();
-                        myprocess.BeginErrorReadLine();
+                        mysql_process.BeginOutputReadLine();
+                        mysql_process.BeginErrorReadLine();
                     }
                     catch (Exception)
                     {
@@ -193,15 +193,15 @@ namespace EOBro
             // With the per-user httpd.conf no argument is passed, and httpd falls back to its
             // default configuration file.
             MyStart.Arguments = start_httpd_conf == "httpd2.conf" ? " -f conf/httpd2.conf" : "";
-            System.Diagnostics.Process myprocess2 = new System.Diagnostics.Process();
-            myprocess2.StartInfo = MyStart;
-            myprocess2.EnableRaisingEvents = true;
+            System.Diagnostics.Process apache_process = new System.Diagnostics.Process();
+            apache_process.StartInfo = MyStart;
+            apache_process.EnableRaisingEvents = true;
 
             try
             {
-                myprocess2.Start();
-                myprocess2.BeginOutputReadLine();
-                myprocess2.BeginErrorReadLine();
+                apache_process.Start();
+                apache_process.BeginOutputReadLine();
+                apache_process.BeginErrorReadLine();
             }
             catch (Exception)
             {
