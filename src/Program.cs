@@ -125,17 +125,15 @@ namespace EOBro
                 // that starts with this one counts as present and nothing is appended.
                 if (!user_path.Contains(MYSQL_BIN))
                 {
-                    string mysql_path2 = user_path + ";" + MYSQL_BIN;
-                    Environment.SetEnvironmentVariable("PATH", mysql_path2, target);
+                    Environment.SetEnvironmentVariable("PATH", user_path + ";" + MYSQL_BIN, target);
                 }
                 /*Il faut faire deux fois une variable d'environnement parce qu'apparement
                 elle ne sera pas modifier avant le redémarage du système.
                 Alors comme on l'utilise toute de suite il faut la modifier dans le process en cour*/
-                String result = Environment.GetEnvironmentVariable("PATH");
                 // The process copy of PATH must also get the bin folder, because a User-level
                 // change does not reach the already-running process, and the child processes
                 // inherit the process PATH.
-                Environment.SetEnvironmentVariable("PATH", result + ";" + MYSQL_BIN, EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + MYSQL_BIN, EnvironmentVariableTarget.Process);
 
             }
 
@@ -263,7 +261,7 @@ namespace EOBro
             
             // MessageBox va mettre l'application HS !!!
             MessageBox.Show("Erreur d'exécution.\r\n" + e.Message, "Erreur");
-            Form1.Debug_Log(e.Message.ToString());
+            Form1.Debug_Log(e.Message);
             Console.WriteLine("MyHandler caught : " + e.Message);
             Console.WriteLine("Runtime terminating: {0}", args.IsTerminating);
         }
@@ -276,7 +274,7 @@ namespace EOBro
             try
             {
                 // ConfigurationManager.OpenExeConfiguration() will load the config OR throw an exception if it fails to parse the config
-                var config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.PerUserRoamingAndLocal);
+                System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.PerUserRoamingAndLocal);
 
             }
             catch (System.Configuration.ConfigurationErrorsException ex)
